@@ -18,8 +18,6 @@ namespace AppConfigVerifier.Tests
             var text = "ab\ncd\n\nef";
             for (int i = 0; i < text.Length; i++)
             {
-                if (text[i] == '\n')
-                    continue;
                 var location = Location.GetLocation(i, text);
                 Assert.Equal(i, Location.GetIndex(location, text));
                 Assert.Equal(location, text.LocationOf(i));
@@ -28,6 +26,9 @@ namespace AppConfigVerifier.Tests
                 Assert.Equal(text.Substring(0, i), text.Substring(new Location(0, 0), location));
             }
             Assert.Equal(new Location(3, 1), Location.GetLocation(8, text));
+            // a newline character stands at the end of its own line
+            Assert.Equal(new Location(1, 2), Location.GetLocation(5, text));
+            Assert.Equal(new Location(2, 0), Location.GetLocation(6, text));
         }
 
         [Fact]

@@ -178,7 +178,7 @@ namespace AppConfigVerifier.Tests
                 "<!-- TypeVerification IncludeAssembly -->\n" +
                 "<!-- TypeVerification ExcludeAssembly -->\n" +
                 "<!-- TypeVerification ExcludeAssembly : -->\n" +
-                "<a type=\"Skip.One\"/>";
+                "<a type=\"Skip.One\"/>\n";
 
             Assert.Equal(new[]
             {
