@@ -63,6 +63,9 @@ namespace AppConfigVerifier.Tests
             Assert.Equal(new Version(4, 0, 0, 0), definition.AssemblyName.Version);
 
             Assert.Null(Utility.GetTypeDefinition("System.String").AssemblyName);
+            var generic = Utility.GetTypeDefinition("System.Collections.Generic.Dictionary`2[[System.String, mscorlib],[System.Int32, mscorlib]]");
+            Assert.Equal("System.Collections.Generic.Dictionary`2[[System.String, mscorlib],[System.Int32, mscorlib]]", generic.TypeName);
+            Assert.Null(generic.AssemblyName);
             Assert.Null(Utility.StrToAssemblyName(""));
         }
 

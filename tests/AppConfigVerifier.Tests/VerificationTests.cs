@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -29,13 +30,13 @@ namespace AppConfigVerifier.Tests
             }
         }
 
-        public static List<Report> Verify(string config, int scanners = 1)
+        public static List<Report> Verify(string config, int scanners = 1, string[] references = null, string[] defaultReferences = null)
         {
             var reports = new List<Report>();
             var context = new GlobalContext(config);
             for (int i = 0; i < scanners; i++)
                 context.AddScanner(new ConfigScanner());
-            context.AddRuleSetCreator(new InclusionExclusionRuleSetCreator(new[] { Library }, new[] { Corlib }));
+            context.AddRuleSetCreator(new InclusionExclusionRuleSetCreator(references ?? new[] { Library }, defaultReferences ?? new[] { Corlib }));
             context.ErrorReceived += (sender, content, start, end, message) =>
                 reports.Add(new Report { Kind = "error", Sender = sender, Content = content, Start = start, End = end, Message = message });
             context.WarningReceived += (sender, content, start, end, message) =>
@@ -86,11 +87,12 @@ namespace AppConfigVerifier.Tests
         [Fact]
         public void ReportsCarryTheContextTheContentAndFileLocations()
         {
-            var config = "<configuration>\n  <e type=\"Foo.Bar, Unknown.Assembly\" />\n  <c type=\"System.Missing\" />\n</configuration>";
+            var config = "<configuration>\n  <e type=\"Foo.Bar, Unknown.Assembly\" />\n  <c type=\"System.Missing\" />\n" +
+                "  <g type=\"System.Collections.Generic.List`1[[System.String, mscorlib]], Unknown\" />\n</configuration>";
 
             var reports = Verify(config);
 
-            Assert.Equal(2, reports.Count);
+            Assert.Equal(3, reports.Count);
             Assert.All(reports, report => Assert.Equal(config, report.Content));
             Assert.All(reports, report => Assert.Equal(config, report.Sender.Content));
             // the unreferenced assembly is spanned from its name to the end of the type
@@ -98,6 +100,23 @@ namespace AppConfigVerifier.Tests
             Assert.Equal(new Location(1, 35), reports[0].End);
             Assert.Equal(new Location(2, 11), reports[1].Start);
             Assert.Equal(new Location(2, 11), reports[1].End);
+            // the commas inside a generic type's brackets belong to the type name
+            Assert.Equal("Assembly : Unknown not referenced in the project", reports[2].Message);
+            Assert.Equal(new Location(3, 73), reports[2].Start);
+        }
+
+        [Fact]
+        public void MissingReferenceFilesAreReportedWhenTheirTypesAreChecked()
+        {
+            var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "Unbuilt.Lib.dll");
+
+            var reports = Verify("<a type=\"Foo, Unbuilt.Lib\"/>\n<b type=\"System.String\"/>", 1, new[] { missing }, new[] { missing, Corlib });
+
+            Assert.Equal(new[]
+            {
+                "error Unbuilt.Lib is referenced by the project but not found at " + missing,
+                "warning Default assembly not found : " + missing,
+            }, reports.Select(report => report.ToString()));
         }
 
         [Fact]
