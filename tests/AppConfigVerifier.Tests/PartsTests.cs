@@ -8,7 +8,7 @@ using Xunit;
 namespace AppConfigVerifier.Tests
 {
     /// <summary>
-    /// Jobs 4 to 9: the parts that GlobalContext.Run joins, each through its own callers' calls.
+    /// The parts that GlobalContext.Run joins, each through its own callers' calls.
     /// </summary>
     public class PartsTests
     {

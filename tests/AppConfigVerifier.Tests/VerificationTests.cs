@@ -7,7 +7,7 @@ using Xunit;
 namespace AppConfigVerifier.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: scanning a config and verifying it as a caller does, with GlobalContext,
+    /// Scanning a config and verifying it as a caller does, with GlobalContext,
     /// ConfigScanner and InclusionExclusionRuleSetCreator.
     /// </summary>
     public class VerificationTests
